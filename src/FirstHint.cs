@@ -23,10 +23,10 @@ internal class FirstHint : MonoBehaviour
     const float CloseHold = .5f; // seconds the open key must be held to close
 
     // Dark panel with an orange outline, orange button with dark text.
-    static Texture2D _panelTex;
+    internal static Texture2D _panelTex;
     static Texture2D _okTex;
     static Texture2D _okHoverTex;
-    static Texture2D _white; // the hold-to-close bar
+    internal static Texture2D _white; // the hold-to-close bar
     GUIStyle _panel, _line1, _line2, _ok;
     int _styleHeight;
     /// <summary>
@@ -229,7 +229,7 @@ internal class FirstHint : MonoBehaviour
     }
 
     // Orange-bordered dark panel and an orange box with dark text.
-    static void MakeTextures()
+    internal static void MakeTextures()
     {
         // Created once per process; HideAndDontSave keeps them from being unloaded on scene
         // changes.
