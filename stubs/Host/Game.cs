@@ -3,7 +3,7 @@
  * namespace, each with the fields, properties and methods they look up, of the same kind and
  * static-ness. World does what the game does when a level or the menu loads: the old scene goes,
  * and a new local avatar comes with a fresh PlayerExpression; in a level the generator finishes
- * half a second later, then the director is in state 2 and the loading screen is hidden.
+ * two seconds later, then the director is in state 2 and the loading screen is hidden.
  */
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -92,7 +92,7 @@ public class LevelGenerator : MonoBehaviour
     void Awake()
     {
         Instance = this;
-        _doneAt = Time.realtimeSinceStartup + .5f;
+        _doneAt = Time.realtimeSinceStartup + 2;
     }
 
     void Update()
