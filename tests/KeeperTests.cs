@@ -90,7 +90,7 @@ public class KeeperTests
     [Fact]
     public void SavedExpressionLoadSkipsJunkNumbersAndBadSlotLines()
     {
-        using var host = new HostProgram(state: "wheel=1,x,-2,3\nkeys=\nhint=1\nslot3=2,4\nslot9=1\nslotX=1\nslot0=5\n");
+        using var host = new HostProgram(state: "slot9=1\nslotX=1\nslot0=5\nwheel=1,x,-2,3\nkeys=\nhint=1\nslot3=2,4\n");
         Assert.Contains("Saved: wheel [1,3], keys []", host.Do("level", "wait 3.5"));
         string wheel = host.Do("down Mouse2");
         Assert.DoesNotContain("to close this message", wheel);
