@@ -44,7 +44,7 @@ public class PlayerExpression : MonoBehaviour
     public void WheelExpressionsSet(List<int> expressions) => wheelExpressions = expressions;
 }
 
-public enum InputKey { Jump, Interact, Expression1, Expression2, Expression3, Expression4, Expression5, Expression6 }
+public enum InputKey { Jump, Expression1, Expression2, Expression3, Expression4, Expression5, Expression6 }
 
 public class InputManager : MonoBehaviour
 {
@@ -52,7 +52,7 @@ public class InputManager : MonoBehaviour
     // The bound keys; an action that is not here is unassigned.
     public Dictionary<InputKey, string> inputActions = new()
     {
-        [InputKey.Jump] = "Space", [InputKey.Interact] = "E",
+        [InputKey.Jump] = "Space",
         [InputKey.Expression1] = "1", [InputKey.Expression2] = "2", [InputKey.Expression3] = "3", [InputKey.Expression4] = "4"
     };
 

@@ -12,18 +12,18 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
+    public enum HideFlags { HideAndDontSave = 61 }
     public enum KeyCode
     {
         None = 0,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Q = 113,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
     }
     public enum TextureFormat { RGBA32 = 4 }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp = 1 }
+    public enum FilterMode { Bilinear = 1 }
     public enum FontStyle { Normal, Bold }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter }
+    public enum TextAnchor { MiddleCenter = 4 }
 
     public class Object
     {
@@ -88,7 +88,7 @@ namespace UnityEngine
     public static class Input
     {
         internal static readonly HashSet<KeyCode> Held = new();
-        internal static KeyCode Down, Up;
+        internal static KeyCode Down;
         internal static float MouseX, MouseY;
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
@@ -256,7 +256,6 @@ namespace UnityEngine
         {
             Time.realtimeSinceStartup += FrameTime;
             Input.Down = down;
-            Input.Up = up;
             if (down != KeyCode.None) Input.Held.Add(down);
             Input.Held.Remove(up);
             Input.MouseX = mouseX;
